@@ -137,15 +137,7 @@ public static class StreamExtensions
                     httpRequestMessage.Headers.TryAddWithoutValidation(header, value);
                 }
                 if (header.Equals("Host", StringComparison.InvariantCultureIgnoreCase))
-                {
-                    UriBuilder uriBuilder = new()
-                    {
-                        Scheme = "http",
-                        Host = value,
-                        Path = path
-                    };
-                    httpRequestMessage.RequestUri = uriBuilder.Uri;
-                }
+                    httpRequestMessage.RequestUri = new Uri("http://" + value + path);
             }
             using (MemoryStream contentMemoryStream = new())
             {
