@@ -26,11 +26,11 @@ public class StreamExtensionsTests
     [Fact]
     public async Task RequestRoundTrips()
     {
-        HttpRequestMessage sent = new(HttpMethod.Post, "http://localhost:8080/search?q=1") { Content = new StringContent("hello", Encoding.UTF8, "text/plain") };
+        HttpRequestMessage sent = new(HttpMethod.Post, "http://localhost:8080/search?q=1") { Content = new StringContent("h\u00e9llo", Encoding.UTF8, "text/plain") };
         sent.Headers.Add("X-Trace", "abc");
         MemoryStream stream = new();
         await stream.WriteHttpRequestMessageAsync(sent);
-        string written = Encoding.ASCII.GetString(stream.ToArray());
+        string written = Encoding.Latin1.GetString(stream.ToArray());
 
         stream.Position = 0;
         HttpRequestMessage read = await stream.ReadHttpRequestMessageAsync();
@@ -40,7 +40,7 @@ public class StreamExtensionsTests
         Assert.Equal("?q=1", read.RequestUri.Query);
         Assert.Equal("abc", read.Headers.GetValues("X-Trace").Single());
         Assert.Equal("text/plain; charset=utf-8", read.Content.Headers.ContentType.ToString());
-        Assert.Equal("hello", await read.Content.ReadAsStringAsync());
+        Assert.Equal("h\u00e9llo", await read.Content.ReadAsStringAsync());
 
         stream.Position = 0;
         Assert.Equal(written, await stream.ReadHttpRequestProtocolStringAsync());
@@ -49,22 +49,25 @@ public class StreamExtensionsTests
     [Fact]
     public async Task ResponseRoundTrips()
     {
-        HttpResponseMessage sent = new(HttpStatusCode.NotFound) { ReasonPhrase = "Not Here", Content = new StringContent("gone") };
+        HttpResponseMessage sent = new(HttpStatusCode.NotFound) { ReasonPhrase = "Not Here", Content = new StringContent("gon\u00e9") };
         sent.Headers.Add("X-Trace", "abc");
         MemoryStream stream = new();
         await stream.WriteHttpResponseMessageAsync(sent);
-        string written = Encoding.ASCII.GetString(stream.ToArray());
+        string written = Encoding.Latin1.GetString(stream.ToArray());
 
         stream.Position = 0;
         HttpResponseMessage read = await stream.ReadHttpResponseMessageAsync();
         Assert.Equal(HttpStatusCode.NotFound, read.StatusCode);
         Assert.Equal("Not Here", read.ReasonPhrase);
         Assert.Equal("abc", read.Headers.GetValues("X-Trace").Single());
-        Assert.Equal(4, read.Content.Headers.ContentLength);
-        Assert.Equal("gone", await read.Content.ReadAsStringAsync());
+        Assert.Equal(5, read.Content.Headers.ContentLength);
+        Assert.Equal("gon\u00e9", await read.Content.ReadAsStringAsync());
 
         stream.Position = 0;
         Assert.Equal(written, await stream.ReadHttpResponseProtocolStringAsync());
+
+        // A 304 carries the Content-Length of a body it never sends.
+        Assert.Equal(4, (await StreamOf("HTTP/1.1 304 Not Modified\r\nContent-Length: 4\r\n\r\n").ReadHttpResponseMessageAsync()).Content.Headers.ContentLength);
     }
 
     [Fact(Timeout = 10000)]
@@ -79,18 +82,25 @@ public class StreamExtensionsTests
             NetworkStream stream = accepted.GetStream();
             HttpRequestMessage request = await stream.ReadHttpRequestMessageAsync();
             await stream.WriteHttpResponseMessageAsync(new HttpResponseMessage(HttpStatusCode.OK) { Content = new StringContent(request.RequestUri + " " + await request.Content.ReadAsStringAsync()) });
+            // The answer to a HEAD gives the Content-Length of the body it leaves out.
+            await stream.ReadHttpRequestMessageAsync();
+            await stream.WriteHttpResponseMessageAsync(new HttpResponseMessage(HttpStatusCode.OK) { Content = new ByteArrayContent(new byte[0]) { Headers = { ContentLength = 4 } } });
+            await stream.ReadAsByteArrayAsync();
         });
 
         using TcpClient client = new();
         await client.ConnectAsync(IPAddress.Loopback, port);
         HttpRequestMessage sent = new(HttpMethod.Post, $"http://127.0.0.1:{port}/echo") { Content = new StringContent("ping") };
         HttpResponseMessage response = await client.GetStream().SendAsync(sent);
+        HttpResponseMessage headResponse = await client.GetStream().SendAsync(new HttpRequestMessage(HttpMethod.Head, $"http://127.0.0.1:{port}/echo"));
+        client.Close();
         await server;
         listener.Stop();
 
         Assert.Equal(HttpStatusCode.OK, response.StatusCode);
         Assert.Equal($"http://127.0.0.1:{port}/echo ping", await response.Content.ReadAsStringAsync());
         Assert.Same(sent, response.RequestMessage);
+        Assert.Equal(4, headResponse.Content.Headers.ContentLength);
     }
 
     [Fact]

@@ -23,7 +23,7 @@ public static class HttpMessageExtensions
         {
             _ = content.Headers.ContentLength; // makes the framework compute Content-Length into the content's headers
             headerLines += content.Headers;
-            body = Encoding.ASCII.GetString(content.ReadAsByteArrayAsync().GetAwaiter().GetResult());
+            body = Encoding.Latin1.GetString(content.ReadAsByteArrayAsync().GetAwaiter().GetResult()); // one char a byte, so the writers put back the same bytes
         }
         // HttpHeaders.ToString() ends lines with Environment.NewLine; the protocol and the readers want CR LF.
         return $"{startLine}\r\n{headerLines.ToHttpHeaderSafeString().ReplaceLineEndings("\r\n")}\r\n{body}";

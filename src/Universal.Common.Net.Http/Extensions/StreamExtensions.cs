@@ -30,20 +30,20 @@ public static class StreamExtensions
     public static async Task<HttpResponseMessage> SendAsync(this Stream Stream, HttpRequestMessage httpRequestMessage)
     {
         await Stream.WriteHttpRequestMessageAsync(httpRequestMessage);
-        var response = await Stream.ReadHttpResponseMessageAsync();
+        var response = (await Stream.ReadHttpResponseAsync(httpRequestMessage.Method == HttpMethod.Head)).Item1;
         response.RequestMessage = httpRequestMessage;
         return response;
     }
 
     public static async Task WriteHttpRequestMessageAsync(this Stream Stream, HttpRequestMessage httpRequestMessage)
     {
-        var bytes = Encoding.ASCII.GetBytes(httpRequestMessage.ToProtocolString());
+        var bytes = Encoding.Latin1.GetBytes(httpRequestMessage.ToProtocolString());
         await Stream.WriteAsync(bytes, 0, bytes.Length);
 
     }
     public static async Task WriteHttpResponseMessageAsync(this Stream Stream, HttpResponseMessage httpResponseMessage)
     {
-        var bytes = Encoding.ASCII.GetBytes(httpResponseMessage.ToProtocolString());
+        var bytes = Encoding.Latin1.GetBytes(httpResponseMessage.ToProtocolString());
         await Stream.WriteAsync(bytes, 0, bytes.Length);
     }
 
@@ -257,7 +257,7 @@ public static class StreamExtensions
 
                     if (bodyMemoryStream.Length > 0)
                     {
-                        string rawbody = Encoding.ASCII.GetString(bodyMemoryStream.ToArray());
+                        string rawbody = Encoding.Latin1.GetString(bodyMemoryStream.ToArray());
                         stringBuilder.Append(rawbody);
                     }
                     if (contentMemoryStream.Length > 0)
@@ -274,7 +274,7 @@ public static class StreamExtensions
         return (httpRequestMessage, stringBuilder.ToString());
     }
 
-    private static async Task<(HttpResponseMessage, string)> ReadHttpResponseAsync(this Stream Stream)
+    private static async Task<(HttpResponseMessage, string)> ReadHttpResponseAsync(this Stream Stream, bool headRequest = false)
     {
         StringBuilder stringBuilder = new();
         HttpResponseMessage httpResponseMessage = new();
@@ -352,7 +352,9 @@ public static class StreamExtensions
                 using (MemoryStream bodyMemoryStream = new())
                 {
                     int bytesRead = 0;
-                    if (httpResponseMessage.Content != null && httpResponseMessage.Content.Headers.Contains("Content-Length") && httpResponseMessage.Content.Headers.ContentLength.HasValue)
+                    // The answer to a HEAD, and a 304, give the headers of a body that they never send.
+                    bool noBody = headRequest || httpResponseMessage.StatusCode == HttpStatusCode.NotModified;
+                    if (!noBody && httpResponseMessage.Content != null && httpResponseMessage.Content.Headers.Contains("Content-Length") && httpResponseMessage.Content.Headers.ContentLength.HasValue)
                     {
                         long contentBytesRead = 0;
                         long contentLength = (long)httpResponseMessage.Content.Headers.ContentLength;
@@ -374,7 +376,7 @@ public static class StreamExtensions
                     }
                     else
                     {
-                        if (httpResponseMessage.Headers.Contains("Transfer-Encoding") && httpResponseMessage.Headers.GetValues("Transfer-Encoding").First().Equals("chunked", StringComparison.InvariantCultureIgnoreCase))
+                        if (!noBody && httpResponseMessage.Headers.Contains("Transfer-Encoding") && httpResponseMessage.Headers.GetValues("Transfer-Encoding").First().Equals("chunked", StringComparison.InvariantCultureIgnoreCase))
                         {
                             bool bodyComplete = false;
                             while (!bodyComplete)
@@ -464,7 +466,7 @@ public static class StreamExtensions
                     }
                     if (bodyMemoryStream.Length > 0)
                     {
-                        string rawbody = Encoding.ASCII.GetString(bodyMemoryStream.ToArray());
+                        string rawbody = Encoding.Latin1.GetString(bodyMemoryStream.ToArray());
                         stringBuilder.Append(rawbody);
                     }
                     if (contentMemoryStream.Length > 0)
