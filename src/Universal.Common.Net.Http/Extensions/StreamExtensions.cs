@@ -16,15 +16,12 @@ public static class StreamExtensions
     {
         using MemoryStream memoryStream = new();
         await Stream.CopyToAsync(memoryStream);
-        var byteData = memoryStream.ToArray();
-        return byteData;
+        return memoryStream.ToArray();
     }
 
     public static async Task<string> ReadAsStringAsync(this Stream Stream)
     {
-        var encoding = Encoding.UTF8;
-        var ByteArray = await Stream.ReadAsByteArrayAsync();
-        return encoding.GetString(ByteArray);
+        return Encoding.UTF8.GetString(await Stream.ReadAsByteArrayAsync());
     }
 
     public static async Task<HttpResponseMessage> SendAsync(this Stream Stream, HttpRequestMessage httpRequestMessage)
