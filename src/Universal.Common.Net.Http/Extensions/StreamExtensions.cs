@@ -145,15 +145,15 @@ public static class StreamExtensions
                     {
                         long contentBytesRead = 0;
                         long contentLength = (long)httpRequestMessage.Content.Headers.ContentLength;
-                        for (int totalBytesToRead = (contentLength - contentBytesRead) > Int32.MaxValue ? Int32.MaxValue : (int)(contentLength - contentBytesRead); totalBytesToRead > 0; totalBytesToRead = (contentLength - contentBytesRead) > Int32.MaxValue ? Int32.MaxValue : (int)(contentLength - contentBytesRead))
+                        for (int bytesToRead = (contentLength - contentBytesRead) > Int32.MaxValue ? Int32.MaxValue : (int)(contentLength - contentBytesRead); bytesToRead > 0; bytesToRead = (contentLength - contentBytesRead) > Int32.MaxValue ? Int32.MaxValue : (int)(contentLength - contentBytesRead))
                         {
-                            byte[] potentialHeaderTerminatingBytes = new byte[totalBytesToRead];
-                            bytesRead = await Stream.ReadAsync(potentialHeaderTerminatingBytes, 0, totalBytesToRead);
+                            byte[] buffer = new byte[bytesToRead];
+                            bytesRead = await Stream.ReadAsync(buffer, 0, bytesToRead);
                             if (bytesRead > 0)
                             {
                                 contentBytesRead += bytesRead;
-                                await bodyMemoryStream.WriteAsync(potentialHeaderTerminatingBytes, 0, bytesRead);
-                                await contentMemoryStream.WriteAsync(potentialHeaderTerminatingBytes, 0, bytesRead);
+                                await bodyMemoryStream.WriteAsync(buffer, 0, bytesRead);
+                                await contentMemoryStream.WriteAsync(buffer, 0, bytesRead);
                             }
                             else
                             {
@@ -209,18 +209,18 @@ public static class StreamExtensions
                                         }
                                     }
                                 }
-                                using (MemoryStream chunkHeaderStream = new())
+                                using (MemoryStream chunkStream = new())
                                 {
                                     long contentBytesRead = 0;
-                                    for (int totalBytesToRead2 = (bytesRead - contentBytesRead) > Int32.MaxValue ? Int32.MaxValue : (int)(bytesRead - contentBytesRead); totalBytesToRead2 != 0; totalBytesToRead2 = (bytesRead - contentBytesRead) > Int32.MaxValue ? Int32.MaxValue : (int)(bytesRead - contentBytesRead))
+                                    for (int bytesToRead = (bytesRead - contentBytesRead) > Int32.MaxValue ? Int32.MaxValue : (int)(bytesRead - contentBytesRead); bytesToRead != 0; bytesToRead = (bytesRead - contentBytesRead) > Int32.MaxValue ? Int32.MaxValue : (int)(bytesRead - contentBytesRead))
                                     {
-                                        byte[] potentialHeaderTerminatingBytes = new byte[totalBytesToRead2];
-                                        int bytesReadChunk = await Stream.ReadAsync(potentialHeaderTerminatingBytes, 0, totalBytesToRead2);
+                                        byte[] buffer = new byte[bytesToRead];
+                                        int bytesReadChunk = await Stream.ReadAsync(buffer, 0, bytesToRead);
                                         if (bytesReadChunk > 0)
                                         {
                                             contentBytesRead += bytesReadChunk;
-                                            await chunkHeaderStream.WriteAsync(potentialHeaderTerminatingBytes, 0, bytesReadChunk);
-                                            await contentMemoryStream.WriteAsync(potentialHeaderTerminatingBytes, 0, bytesReadChunk);
+                                            await chunkStream.WriteAsync(buffer, 0, bytesReadChunk);
+                                            await contentMemoryStream.WriteAsync(buffer, 0, bytesReadChunk);
                                         }
                                         else
                                         {
@@ -228,25 +228,25 @@ public static class StreamExtensions
                                         }
                                     }
                                     long terminalBytesRead = 0;
-                                    for (int totalBytesToRead3 = 2; totalBytesToRead3 > 0; totalBytesToRead3 = 2 - (int)terminalBytesRead)
+                                    for (int bytesToRead = 2; bytesToRead > 0; bytesToRead = 2 - (int)terminalBytesRead)
                                     {
-                                        byte[] potentialHeaderTerminatingBytes = new byte[totalBytesToRead3];
-                                        int bytesReadChunk = await Stream.ReadAsync(potentialHeaderTerminatingBytes, 0, totalBytesToRead3);
+                                        byte[] buffer = new byte[bytesToRead];
+                                        int bytesReadChunk = await Stream.ReadAsync(buffer, 0, bytesToRead);
                                         if (bytesReadChunk > 0)
                                         {
                                             terminalBytesRead += bytesReadChunk;
-                                            await chunkHeaderStream.WriteAsync(potentialHeaderTerminatingBytes, 0, bytesReadChunk);
+                                            await chunkStream.WriteAsync(buffer, 0, bytesReadChunk);
                                         }
                                         else
                                         {
                                             throw new ProtocolViolationException("Unexpected end of network stream while parsing HTTP request chunked content body terminator.");
                                         }
                                     }
-                                    byte[] bytes = chunkHeaderStream.ToArray().Skip((int)chunkHeaderStream.Length - 2).Take(2).ToArray();
+                                    byte[] bytes = chunkStream.ToArray().Skip((int)chunkStream.Length - 2).Take(2).ToArray();
                                     string s = Encoding.ASCII.GetString(bytes);
                                     if (s != "\r\n")
                                         throw new ProtocolViolationException($"Chunk must be terminated with CR LF, received {s}.");
-                                    chunkHeaderStream.WriteTo(bodyMemoryStream);
+                                    chunkStream.WriteTo(bodyMemoryStream);
                                 }
                             }
                         }
@@ -355,15 +355,15 @@ public static class StreamExtensions
                     {
                         long contentBytesRead = 0;
                         long contentLength = (long)httpResponseMessage.Content.Headers.ContentLength;
-                        for (int totalBytesToRead = (contentLength - contentBytesRead) > Int32.MaxValue ? Int32.MaxValue : (int)(contentLength - contentBytesRead); totalBytesToRead > 0; totalBytesToRead = (contentLength - contentBytesRead) > Int32.MaxValue ? Int32.MaxValue : (int)(contentLength - contentBytesRead))
+                        for (int bytesToRead = (contentLength - contentBytesRead) > Int32.MaxValue ? Int32.MaxValue : (int)(contentLength - contentBytesRead); bytesToRead > 0; bytesToRead = (contentLength - contentBytesRead) > Int32.MaxValue ? Int32.MaxValue : (int)(contentLength - contentBytesRead))
                         {
-                            byte[] potentialHeaderTerminatingBytes = new byte[totalBytesToRead];
-                            bytesRead = await Stream.ReadAsync(potentialHeaderTerminatingBytes, 0, totalBytesToRead);
+                            byte[] buffer = new byte[bytesToRead];
+                            bytesRead = await Stream.ReadAsync(buffer, 0, bytesToRead);
                             if (bytesRead > 0)
                             {
                                 contentBytesRead += bytesRead;
-                                await bodyMemoryStream.WriteAsync(potentialHeaderTerminatingBytes, 0, bytesRead);
-                                await contentMemoryStream.WriteAsync(potentialHeaderTerminatingBytes, 0, bytesRead);
+                                await bodyMemoryStream.WriteAsync(buffer, 0, bytesRead);
+                                await contentMemoryStream.WriteAsync(buffer, 0, bytesRead);
                             }
                             else
                             {
@@ -419,18 +419,18 @@ public static class StreamExtensions
                                         }
                                     }
                                 }
-                                using (MemoryStream chunkHeaderStream = new())
+                                using (MemoryStream chunkStream = new())
                                 {
                                     long contentBytesRead = 0;
-                                    for (int totalBytesToRead2 = (bytesRead - contentBytesRead) > Int32.MaxValue ? Int32.MaxValue : (int)(bytesRead - contentBytesRead); totalBytesToRead2 != 0; totalBytesToRead2 = (bytesRead - contentBytesRead) > Int32.MaxValue ? Int32.MaxValue : (int)(bytesRead - contentBytesRead))
+                                    for (int bytesToRead = (bytesRead - contentBytesRead) > Int32.MaxValue ? Int32.MaxValue : (int)(bytesRead - contentBytesRead); bytesToRead != 0; bytesToRead = (bytesRead - contentBytesRead) > Int32.MaxValue ? Int32.MaxValue : (int)(bytesRead - contentBytesRead))
                                     {
-                                        byte[] potentialHeaderTerminatingBytes = new byte[totalBytesToRead2];
-                                        int bytesReadChunk = await Stream.ReadAsync(potentialHeaderTerminatingBytes, 0, totalBytesToRead2);
+                                        byte[] buffer = new byte[bytesToRead];
+                                        int bytesReadChunk = await Stream.ReadAsync(buffer, 0, bytesToRead);
                                         if (bytesReadChunk > 0)
                                         {
                                             contentBytesRead += bytesReadChunk;
-                                            await chunkHeaderStream.WriteAsync(potentialHeaderTerminatingBytes, 0, bytesReadChunk);
-                                            await contentMemoryStream.WriteAsync(potentialHeaderTerminatingBytes, 0, bytesReadChunk);
+                                            await chunkStream.WriteAsync(buffer, 0, bytesReadChunk);
+                                            await contentMemoryStream.WriteAsync(buffer, 0, bytesReadChunk);
                                         }
                                         else
                                         {
@@ -438,25 +438,25 @@ public static class StreamExtensions
                                         }
                                     }
                                     long terminalBytesRead = 0;
-                                    for (int totalBytesToRead3 = 2; totalBytesToRead3 > 0; totalBytesToRead3 = 2 - (int)terminalBytesRead)
+                                    for (int bytesToRead = 2; bytesToRead > 0; bytesToRead = 2 - (int)terminalBytesRead)
                                     {
-                                        byte[] potentialHeaderTerminatingBytes = new byte[totalBytesToRead3];
-                                        int bytesReadChunk = await Stream.ReadAsync(potentialHeaderTerminatingBytes, 0, totalBytesToRead3);
+                                        byte[] buffer = new byte[bytesToRead];
+                                        int bytesReadChunk = await Stream.ReadAsync(buffer, 0, bytesToRead);
                                         if (bytesReadChunk > 0)
                                         {
                                             terminalBytesRead += bytesReadChunk;
-                                            await chunkHeaderStream.WriteAsync(potentialHeaderTerminatingBytes, 0, bytesReadChunk);
+                                            await chunkStream.WriteAsync(buffer, 0, bytesReadChunk);
                                         }
                                         else
                                         {
                                             throw new ProtocolViolationException("Unexpected end of network stream while parsing HTTP response chunked content body terminator.");
                                         }
                                     }
-                                    byte[] bytes = chunkHeaderStream.ToArray().Skip((int)chunkHeaderStream.Length - 2).Take(2).ToArray();
+                                    byte[] bytes = chunkStream.ToArray().Skip((int)chunkStream.Length - 2).Take(2).ToArray();
                                     string s = Encoding.ASCII.GetString(bytes);
                                     if (s != "\r\n")
                                         throw new ProtocolViolationException($"Chunk must be terminated with CR LF, received {s}.");
-                                    chunkHeaderStream.WriteTo(bodyMemoryStream);
+                                    chunkStream.WriteTo(bodyMemoryStream);
                                 }
                             }
                         }
